@@ -6,7 +6,7 @@ public sealed partial class MainWindow : Window
 {
 	public MainWindow()
 	{
-		// Loads the XAML, whose compiled bindings expect a MainWindowViewModel DataContext.
+		// Loads the XAML, whose compiled bindings expect a MainViewModel DataContext.
 		InitializeComponent();
 	}
 }
