@@ -487,8 +487,7 @@ namespace SerialBridgeSniffer
             if (LogToFile)
             {
                 TryEnqueueFileLogLine(FormatSysLogLine(DateTimeOffset.Now, "STOP UI complete"));
-                // Cancelling ends the writer at its next read; lines still in the channel stay
-                // there and are picked up by the next writer on this channel.
+                // Cancelling ends the writer, which first writes the lines still in the channel.
                 await StopFileLoggerAsync().ConfigureAwait(false);
             }
         }
@@ -682,6 +681,8 @@ namespace SerialBridgeSniffer
                         }
                         finally
                         {
+                            // Lines queued before the cancellation still go to this file.
+                            try { while (_fileLogChannel.Reader.TryRead(out var rest)) await sw.WriteLineAsync(rest).ConfigureAwait(false); } catch { }
                             try { await sw.FlushAsync().ConfigureAwait(false); } catch { }
                             try { sw.Dispose(); } catch { }
                         }
