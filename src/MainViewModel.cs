@@ -527,8 +527,6 @@ namespace SerialBridgeSniffer
         private void FlushGroupLocked()
         {
             if (_group is null) return;
-            if (PauseDisplay)
-                return;
 
             var g = _group;
             var bytes = g.ToArray();

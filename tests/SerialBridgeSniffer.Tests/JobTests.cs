@@ -141,13 +141,17 @@ namespace SerialBridgeSniffer.Tests
             var shown = vm.Entries.Count;
             ports.Device.Write("P");
             Assert.Equal("P", Read(ports.Host, 1));
+            // The reply switches direction while paused: the TX block is held, not lost.
+            ports.Host.Write("Q");
+            Assert.Equal("Q", Read(ports.Device, 1));
             await Task.Delay(300);
             Assert.Equal(shown, vm.Entries.Count);
             Assert.DoesNotContain(" TX (1) 50", ports.ReadLog());
 
             vm.PauseDisplay = false;
-            await Until(() => vm.Entries.Any(e => e.Direction == "TX" && e.Hex == "50"));
-            await Until(() => ports.ReadLog().Contains(" TX (1) 50"));
+            await Until(() => vm.Entries.Any(e => e.Direction == "RX" && e.Hex == "51"));
+            Assert.Contains(vm.Entries, e => e.Direction == "TX" && e.Hex == "50");
+            await Until(() => ports.ReadLog().Contains(" RX (1) 51"));
             await Stop(vm);
         }
 
