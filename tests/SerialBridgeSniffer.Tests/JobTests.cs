@@ -49,7 +49,7 @@ namespace SerialBridgeSniffer.Tests
             using var ports = new PtyPorts();
             var vm = await ports.StartBridge();
             Assert.Equal($"Running: {ports.PortA} <-> {ports.PortB}", vm.StatusText);
-            ports.Exchange();
+            await ports.Exchange(vm);
             await Stop(vm);
         }
 
@@ -58,8 +58,7 @@ namespace SerialBridgeSniffer.Tests
         {
             using var ports = new PtyPorts();
             var vm = await ports.StartBridge();
-            ports.Exchange();
-            await Until(() => vm.Entries.Any(e => e.Direction == "RX"));
+            await ports.Exchange(vm);
 
             var tx = vm.Entries.Single(e => e.Direction == "TX");
             Assert.Equal((3, "41 54 0D", "AT."), (tx.Length, tx.Hex, tx.Ascii));
@@ -74,8 +73,7 @@ namespace SerialBridgeSniffer.Tests
         {
             using var ports = new PtyPorts();
             var vm = await ports.StartBridge();
-            ports.Exchange();
-            await Until(() => vm.Entries.Any(e => e.Direction == "RX"));
+            await ports.Exchange(vm);
             await Stop(vm);
             await Until(() => ports.ReadLog().Contains("STOP UI complete"));
 
@@ -91,7 +89,7 @@ namespace SerialBridgeSniffer.Tests
             using var ports = new PtyPorts();
             var folder = Path.Combine(ports.Dir, "capture");
             var vm = await ports.StartBridge(v => { v.CaptureRaw = true; v.CaptureFolder = folder; });
-            ports.Exchange();
+            await ports.Exchange(vm);
             await Stop(vm);
 
             Assert.Equal("AT\r"u8.ToArray(), File.ReadAllBytes(Path.Combine(folder, "AtoB.bin")));
@@ -121,8 +119,7 @@ namespace SerialBridgeSniffer.Tests
         {
             using var ports = new PtyPorts();
             var vm = await ports.StartBridge();
-            ports.Exchange();
-            await Until(() => vm.Entries.Any(e => e.Direction == "RX"));
+            await ports.Exchange(vm);
 
             vm.ClearLogCommand.Execute(null);
             Assert.Empty(vm.Entries);
@@ -166,14 +163,12 @@ namespace SerialBridgeSniffer.Tests
 
             vm.StartCommand.Execute(null);
             // Each exchange adds a TX and an RX row: with the SYS rows, more than the list shows.
-            for (var i = 0; i < 3; i++) ports.Exchange();
-            await Until(() => vm.Entries.Count(e => e.Direction == "RX") == 3);
+            for (var i = 0; i < 3; i++) await ports.Exchange(vm);
             Dispatcher.UIThread.RunJobs();
             Assert.Null(list.ContainerFromIndex(vm.Entries.Count - 1));
 
             vm.AutoScroll = true;
-            ports.Exchange();
-            await Until(() => vm.Entries.Count(e => e.Direction == "RX") == 4);
+            await ports.Exchange(vm);
             Dispatcher.UIThread.RunJobs();
             Assert.NotNull(list.ContainerFromIndex(vm.Entries.Count - 1));
             await Stop(vm);

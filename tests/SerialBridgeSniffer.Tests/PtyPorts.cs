@@ -65,14 +65,17 @@ namespace SerialBridgeSniffer.Tests
         }
 
         /// <summary>
-        /// The device sends "AT\r", the host answers "OK\r\n"; each arrives at the other end.
+        /// The device sends "AT\r", the host answers "OK\r\n"; each arrives at the other end, and
+        /// the answer's RX row shows.
         /// </summary>
-        public void Exchange()
+        public async Task Exchange(MainViewModel vm)
         {
+            var answers = vm.Entries.Count(e => e.Direction == "RX");
             Device.Write("AT\r");
             Assert.Equal("AT\r", Read(Host, 3));
             Host.Write("OK\r\n");
             Assert.Equal("OK\r\n", Read(Device, 4));
+            await Until(() => vm.Entries.Count(e => e.Direction == "RX") > answers);
         }
 
         public static async Task Stop(MainViewModel vm)
