@@ -77,7 +77,8 @@ namespace SerialBridgeSniffer
             Channel.CreateUnbounded<string>(new UnboundedChannelOptions
             {
                 SingleReader = true,
-                SingleWriter = true
+                // The bridge thread and the UI thread both queue lines.
+                SingleWriter = false
             });
 
         private string _activeLogPath = "";
@@ -386,12 +387,15 @@ namespace SerialBridgeSniffer
         private void ClearLog()
         {
             Entries.Clear();
-            // Resetting the timestamp makes the next block show 0 ms. The open block is dropped
-            // with no row and no file line, but rows already queued still drain.
+            // Resetting the timestamp makes the next row show 0 ms. The open block becomes that
+            // row, so its file line is kept, and rows already queued still drain.
             _lastDisplayedTs = DateTimeOffset.MinValue;
 
             lock (_groupLock)
+            {
+                FlushGroupLocked();
                 _group = null;
+            }
         }
 
         private void Start()
@@ -465,8 +469,9 @@ namespace SerialBridgeSniffer
             {
                 try
                 {
-                    // Request shutdown.
-                    await b.StopAsync().ConfigureAwait(false);
+                    // Request shutdown. The rest of this method resumes on the UI thread, which the
+                    // status and command updates below need.
+                    await b.StopAsync();
                 }
                 catch
                 {
@@ -487,9 +492,11 @@ namespace SerialBridgeSniffer
             if (LogToFile)
             {
                 TryEnqueueFileLogLine(FormatSysLogLine(DateTimeOffset.Now, "STOP UI complete"));
-                // Cancelling ends the writer, which first writes the lines still in the channel.
-                await StopFileLoggerAsync().ConfigureAwait(false);
             }
+
+            // Also when Write log was turned off during the session, so the file is closed.
+            // Cancelling ends the writer, which first writes the lines still in the channel.
+            await StopFileLoggerAsync().ConfigureAwait(false);
         }
 
         /// <summary>

@@ -291,7 +291,8 @@ namespace SerialBridgeSniffer
             {
                 Log("Failed to open capture files: " + ex.Message);
                 // Both are cleared even if the first opened, so capture is all or nothing; a
-                // stream already opened is not disposed here.
+                // stream already opened is closed first.
+                _capAtoB?.Dispose();
                 _capAtoB = null;
                 _capBToA = null;
             }

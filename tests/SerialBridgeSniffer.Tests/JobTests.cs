@@ -104,8 +104,11 @@ namespace SerialBridgeSniffer.Tests
             // No timer can tick between the bytes and Stop, so only Stop can close their block.
             ports.Device.Write("Z");
             Assert.Equal("Z", Read(ports.Host, 1));
+            var offUiThread = false;
+            vm.PropertyChanged += (_, _) => offUiThread |= !Dispatcher.UIThread.CheckAccess();
             await Stop(vm);
 
+            Assert.False(offUiThread);
             Assert.True(vm.CanStart);
             Assert.False(vm.CanStop);
             await Until(() => vm.Entries.Any(e => e.Direction == "TX" && e.Hex == "5A"));
