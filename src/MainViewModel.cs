@@ -181,7 +181,7 @@ namespace SerialBridgeSniffer
                 length: line.Length,
                 hex: line,   // status payload
                 ascii: "",
-                msSincePreviousTx: 0d);
+                deltaMs: 0d);
 
             EnqueueDisplayedEntry(entry, FormatSysLogLine(now, line));
         }
@@ -565,7 +565,7 @@ namespace SerialBridgeSniffer
                 length: bytes.Length,
                 hex: hex,
                 ascii: ascii,
-                msSincePreviousTx: ms);
+                deltaMs: ms);
 
             var logLine = FormatTerminalLogLine(g.StartTs, direction, bytes.Length, hex, ascii);
             EnqueueDisplayedEntry(entry, logLine);

@@ -22,14 +22,14 @@ namespace SerialBridgeSniffer
         /// </summary>
         public string TimeText => Time.ToString("yyyy-MM-dd HH:mm:ss.fff zzz");
 
-        public TrafficEntry(DateTimeOffset timestamp, string direction, int length, string hex, string ascii, double msSincePreviousTx)
+        public TrafficEntry(DateTimeOffset timestamp, string direction, int length, string hex, string ascii, double deltaMs)
         {
             Time = timestamp;
             Direction = direction;
             Length = length;
             Hex = hex;
             Ascii = ascii;
-            DeltaMs = msSincePreviousTx;
+            DeltaMs = deltaMs;
         }
     }
 }
