@@ -29,7 +29,7 @@ namespace SerialBridgeSniffer
         /// </summary>
         public event Action<string, byte[], int, DateTimeOffset> OnTraffic;
 
-        // ✅ Stop 전용 락: 동시 Stop/연속 호출을 직렬화
+        // Stop 전용 락: 동시 Stop/연속 호출을 직렬화
         private readonly SemaphoreSlim _stopGate = new(1, 1);
 
         public SerialBridge(SerialBridgeConfig config) => _config = config;
@@ -79,7 +79,7 @@ namespace SerialBridgeSniffer
 
         public async Task StopAsync()
         {
-            // ✅ 동시 Stop 시 resources 정리/null 스케줄링/SerialPort.Dispose가 경쟁하지 않도록
+            // 동시 Stop 시 resources 정리/null 스케줄링/SerialPort.Dispose가 경쟁하지 않도록
             await _stopGate.WaitAsync().ConfigureAwait(false);
             try
             {
